@@ -26,7 +26,7 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine("BepInEx", "config", meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", meta.GUID + ".cfg"));
         }
 
         public ConfigFile Config { get; }
@@ -137,7 +137,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> m_entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> m_read = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             Reload();
@@ -170,8 +170,8 @@ namespace BepInEx.Configuration
         {
             m_read.Clear();
             var section = "";
-            if (System.IO.File.Exists(ConfigFilePath))
-                foreach (var line in System.IO.File.ReadAllLines(ConfigFilePath).Select(l => l.Trim()))
+            if (File.Exists(ConfigFilePath))
+                foreach (var line in File.ReadAllLines(ConfigFilePath).Select(l => l.Trim()))
                 {
                     int eq = line.IndexOf('=');
                     if (line.StartsWith("[")) section = line.Trim('[', ']');
@@ -192,7 +192,7 @@ namespace BepInEx.Configuration
                 sb.Append("## ").AppendLine(e.Description.Description).Append(e.Definition.Key).Append(" = ").AppendLine(e.GetSerializedValue()).AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            System.IO.File.WriteAllText(ConfigFilePath, sb.ToString());
+            File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry)
