@@ -46,7 +46,7 @@ namespace CyveNix
             s_catalogOnBoot = Config.Bind("General", "CatalogOnBoot", false,
                 "A headless server writes its recipes and pieces beside this file at start.");
             ParseRules();
-            Config.SettingChanged += (s, e) => ParseRules();
+            Config.SettingChanged += (s, e) => { if (e.ChangedSetting == s_itemGates || e.ChangedSetting == s_stationGates || e.ChangedSetting == s_materials) ParseRules(); };
             Config.ConfigReloaded += (s, e) => ParseRules();
             new Harmony(GUID).PatchAll();
         }
