@@ -17,7 +17,7 @@ namespace CyveNix
             try
             {
                 if (Plugin.s_serverVersion == null || __instance == null || __instance.m_connectionFailedError == null) return;
-                __instance.m_connectionFailedError.text += "\n\n<color=orange>CyveNix: the server runs " + Plugin.s_serverVersion + ", you have 0.7.0. Update the mod (Gale sync / Thunderstore) and try again.</color>";
+                __instance.m_connectionFailedError.text += "\n\n<color=orange>CyveNix: the server runs " + Plugin.s_serverVersion + ", you have " + Plugin.Version + ". Update the mod (Gale sync / Thunderstore) and try again.</color>";
             }
             catch (Exception e) { Plugin.Warn("connect error text: " + e.Message); }
         }
