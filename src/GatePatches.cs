@@ -1,8 +1,6 @@
 using System;
 using System.Reflection.Emit;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace CyveNix

@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace CyveNix
