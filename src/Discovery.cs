@@ -53,7 +53,7 @@ namespace CyveNix
             return saw;
         }
 
-        // -------------------------------------------------------------- the real hooks
+        // ------------------------------------------------------------------- the hooks
 
         [HarmonyPatch]
         internal static class DiscoveryPatches

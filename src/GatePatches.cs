@@ -45,7 +45,7 @@ namespace CyveNix
             catch { }
         }
 
-        // ------------------------------------------------------------- shared placement
+        // ------------------------------------------------------------------ station use
         // Using a gated crafting station needs the required profession level.
 
         [HarmonyPatch(typeof(Player), "Interact")]

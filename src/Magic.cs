@@ -82,12 +82,12 @@ namespace CyveNix
             public float Applied = 1f;
         }
 
-        private static readonly Dictionary<ItemDrop.ItemData.SharedData, Base> s_base =
-            new Dictionary<ItemDrop.ItemData.SharedData, Base>();
-
         // What each item was when the game built it, captured on its first pass and applied
         // as-is on every later one, so "turn it off" and "change a number" both restore the
         // base exactly rather than compounding.
+        private static readonly Dictionary<ItemDrop.ItemData.SharedData, Base> s_base =
+            new Dictionary<ItemDrop.ItemData.SharedData, Base>();
+
         private static readonly HashSet<ItemDrop.ItemData.SharedData> s_listedNow = new HashSet<ItemDrop.ItemData.SharedData>();
 
         internal static void Reapply(string why) { try { if (ObjectDB.instance != null) OnObjectDB(ObjectDB.instance, why); } catch (Exception e) { Plugin.Warn("magic: " + e.Message); } }
